@@ -156,9 +156,8 @@ namespace ValteVia {
                     // per tick. At a max of 20 it tops up while fuel is 19 or less.
                     if (firin.m_fuelItem != null && suankiFuel <= (firin.m_maxFuel - 1f)) {
                         int fuelKat = Dorvovik_Core.EsyaKategorileri.KategoriBul(firin.m_fuelItem.m_itemData);
-                        int cekilenNoYakit; float cekilenMesafeYakit;
 
-                        if (SandiktanAl(firin.transform.position, yakinSandiklar, fuelKat, firin.m_fuelItem, out cekilenNoYakit, out cekilenMesafeYakit)) {
+                        if (SandiktanAl(firin.transform.position, yakinSandiklar, fuelKat, firin.m_fuelItem, out _, out _)) {
                             // The RPC carries no item and adds exactly one unit of fuel, matching
                             // the single item taken from the chest.
                             nv.InvokeRPC("RPC_AddFuel");
