@@ -155,7 +155,7 @@ namespace ValteVia {
                     // Fuel is added only while at least one whole unit of room is left, one unit
                     // per tick. At a max of 20 it tops up while fuel is 19 or less.
                     if (firin.m_fuelItem != null && suankiFuel <= (firin.m_maxFuel - 1f)) {
-                        int fuelKat = Dorvovik_Core.EsyaKategorileri.KategoriBul(firin.m_fuelItem.m_itemData);
+                        int fuelKat = EsyaKategorileri.KategoriBul(firin.m_fuelItem.m_itemData);
 
                         if (SandiktanAl(firin.transform.position, yakinSandiklar, fuelKat, firin.m_fuelItem, out _, out _)) {
                             // The RPC carries no item and adds exactly one unit of fuel, matching
@@ -191,7 +191,7 @@ namespace ValteVia {
 
                             // Sandıktan çekmeye çalış
                             int kullanilanOreNo; float kullanilanOreMesafe;
-                            int cevherKat = Dorvovik_Core.EsyaKategorileri.KategoriBul(conversion.m_from.m_itemData);
+                            int cevherKat = EsyaKategorileri.KategoriBul(conversion.m_from.m_itemData);
 
                             if (SandiktanAl(firin.transform.position, yakinSandiklar, cevherKat, conversion.m_from, out kullanilanOreNo, out kullanilanOreMesafe)) {
                                 nv.InvokeRPC("RPC_AddOre", conversion.m_from.name, false);
@@ -234,7 +234,7 @@ namespace ValteVia {
             if (outPrefab == null) return true;
 
             GameObject dropPrefab = ZNetScene.instance?.GetPrefab(outPrefab.name) ?? outPrefab.gameObject;
-            int hedefNo = Dorvovik_Core.EsyaKategorileri.KategoriBul(outPrefab.m_itemData);
+            int hedefNo = EsyaKategorileri.KategoriBul(outPrefab.m_itemData);
             List<Container> sandiklar = MenzildekiSandiklar(__instance.transform.position);
             if (sandiklar.Count == 0) return true;
 
